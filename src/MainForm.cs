@@ -108,7 +108,7 @@ namespace TeltaRen
             scanButton.Text = "Escanear";
             scanButton.Dock = DockStyle.Fill;
             scanButton.Font = new Font("Segoe UI", 10);
-            scanButton.Margin = new Padding(10);
+            scanButton.Margin = new Padding(4);
             scanButton.Cursor = Cursors.Hand;
 
 
@@ -118,7 +118,7 @@ namespace TeltaRen
             settingsButton.Text = "Configuración";
             settingsButton.Dock = DockStyle.Fill;
             settingsButton.Font = new Font("Segoe UI", 10);
-            settingsButton.Margin = new Padding(10);
+            settingsButton.Margin = new Padding(4);
             settingsButton.Cursor = Cursors.Hand;
 
 
@@ -128,7 +128,7 @@ namespace TeltaRen
             aboutButton.Text = "Acerca de";
             aboutButton.Dock = DockStyle.Fill;
             aboutButton.Font = new Font("Segoe UI", 10);
-            aboutButton.Margin = new Padding(10);
+            aboutButton.Margin = new Padding(4);
             aboutButton.Cursor = Cursors.Hand;
 
 
