@@ -95,8 +95,6 @@ namespace TeltaRen
             settingsItem.Click += SettingsItem_Click;
             trayMenu.Items.Add(settingsItem);
 
-            trayMenu.Items.Add(new ToolStripSeparator());
-
             // This submenu must stay at index 4 of the tray menu (open, separator, scan, settings,
             // then this one), because the menu-state update finds it by position.
             ToolStripMenuItem activeStatusItem = new ToolStripMenuItem("Estado de protección");
@@ -151,6 +149,7 @@ namespace TeltaRen
             {
                 mainForm = new MainForm(this);
                 mainForm.FormClosed += MainForm_FormClosed;
+                mainForm.UpdateProtectionStatus(isActive);
             }
 
 
