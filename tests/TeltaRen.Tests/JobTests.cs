@@ -18,10 +18,9 @@ namespace TeltaRen.Tests
         private EvtevanApplicationContext context;
 
         /// <summary>Creates the context as Program.Main does.</summary>
-        private EvtevanApplicationContext Start()
+        private void Start()
         {
             context = new EvtevanApplicationContext();
-            return context;
         }
 
         public void Dispose()
