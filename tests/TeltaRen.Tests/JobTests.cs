@@ -28,10 +28,10 @@ namespace TeltaRen.Tests
             if (context == null) return;
             Run(() =>
             {
-                Field<NotifyIcon>(context, "trayIcon").Dispose();
-                Field<Timer>(context, "monitoringTimer").Dispose();
-                Field<Timer>(context, "temporaryDisableTimer")?.Dispose();
-                Field<MainForm>(context, "mainForm")?.Dispose();
+                Tray.Dispose();
+                Monitoring.Dispose();
+                Countdown?.Dispose();
+                Window?.Dispose();
             });
         }
 
@@ -47,18 +47,22 @@ namespace TeltaRen.Tests
 
         private void Click(string text)
         {
-            Find(Field<ContextMenuStrip>(context, "trayMenu").Items, text).PerformClick();
+            Find(TrayMenu.Items, text).PerformClick();
         }
 
         private string[] CheckedStates()
         {
-            return Find(Field<ContextMenuStrip>(context, "trayMenu").Items, "Estado de protección").DropDownItems
+            return Find(TrayMenu.Items, "Estado de protección").DropDownItems
                 .OfType<ToolStripMenuItem>().Where(item => item.Checked).Select(item => item.Text).ToArray();
         }
 
         private MainForm Window => Field<MainForm>(context, "mainForm");
         private Label Status => Field<Label>(Window, "statusLabel");
+        private ProgressBar Bar => Field<ProgressBar>(Window, "progressBar");
         private NotifyIcon Tray => Field<NotifyIcon>(context, "trayIcon");
+        private ContextMenuStrip TrayMenu => Field<ContextMenuStrip>(context, "trayMenu");
+        private Timer Monitoring => Field<Timer>(context, "monitoringTimer");
+        private Timer Countdown => Field<Timer>(context, "temporaryDisableTimer");
 
         [Fact]
         public void J1_StartShowsTrayIconWithActiveTooltip() => Run(() =>
@@ -89,7 +93,7 @@ namespace TeltaRen.Tests
             Assert.True(window.Visible);
             Assert.Equal("TeltaRen", window.Text);
             Assert.Equal("Sistema protegido", Status.Text);
-            Assert.Equal(100, Field<ProgressBar>(window, "progressBar").Value);
+            Assert.Equal(100, Bar.Value);
 
             window.Close();
             Assert.False(window.Visible);
@@ -108,7 +112,7 @@ namespace TeltaRen.Tests
             Assert.True(Window.Visible);
             Assert.Equal("Escaneando sistema...", Status.Text);
             Assert.False(scanButton.Enabled);
-            Assert.Equal(ProgressBarStyle.Marquee, Field<ProgressBar>(Window, "progressBar").Style);
+            Assert.Equal(ProgressBarStyle.Marquee, Bar.Style);
 
             // A second scan would write its progress text over this marker.
             Status.Text = "marker";
@@ -117,7 +121,7 @@ namespace TeltaRen.Tests
 
             Assert.True(Pump(() => Status.Text == Completed, 5000));
             Assert.True(scanButton.Enabled);
-            Assert.Equal(ProgressBarStyle.Continuous, Field<ProgressBar>(Window, "progressBar").Style);
+            Assert.Equal(ProgressBarStyle.Continuous, Bar.Style);
         });
 
         [Fact]
@@ -137,9 +141,9 @@ namespace TeltaRen.Tests
             Start();
             Click("Abrir TeltaRen");
             Click("Desactivar temporalmente (10 min)");
-            Timer first = Field<Timer>(context, "temporaryDisableTimer");
+            Timer first = Countdown;
             Click("Desactivar temporalmente (10 min)");
-            Timer countdown = Field<Timer>(context, "temporaryDisableTimer");
+            Timer countdown = Countdown;
             Assert.NotSame(first, countdown);
             Assert.False(first.Enabled);
             Assert.True(countdown.Enabled);
@@ -149,16 +153,16 @@ namespace TeltaRen.Tests
             Assert.Equal("TeltaRen - Protección desactivada", Tray.Text);
             Assert.Same(Field<Icon>(context, "inactiveIcon"), Tray.Icon);
             Assert.Equal("Protección desactivada", Status.Text);
-            Assert.Equal(0, Field<ProgressBar>(Window, "progressBar").Value);
-            Assert.False(Field<Timer>(context, "monitoringTimer").Enabled);
+            Assert.Equal(0, Bar.Value);
+            Assert.False(Monitoring.Enabled);
 
             typeof(Timer).GetMethod("OnTick", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(countdown, new object[] { EventArgs.Empty });
             Assert.Equal(new[] { "Activo" }, CheckedStates());
             Assert.Equal("TeltaRen - Protección activa", Tray.Text);
             Assert.Equal("Sistema protegido", Status.Text);
-            Assert.Null(Field<Timer>(context, "temporaryDisableTimer"));
-            Assert.True(Field<Timer>(context, "monitoringTimer").Enabled);
+            Assert.Null(Countdown);
+            Assert.True(Monitoring.Enabled);
         });
 
         [Fact]
@@ -166,18 +170,18 @@ namespace TeltaRen.Tests
         {
             Start();
             Click("Desactivar temporalmente (10 min)");
-            Timer pending = Field<Timer>(context, "temporaryDisableTimer");
+            Timer pending = Countdown;
             Click("Desactivar hasta reiniciar");
             Assert.False(pending.Enabled);
-            Assert.Null(Field<Timer>(context, "temporaryDisableTimer"));
+            Assert.Null(Countdown);
             Assert.Equal(new[] { "Desactivar hasta reiniciar" }, CheckedStates());
             Assert.Equal("TeltaRen - Protección desactivada", Tray.Text);
 
             Click("Desactivar temporalmente (10 min)");
-            pending = Field<Timer>(context, "temporaryDisableTimer");
+            pending = Countdown;
             Click("Activo");
             Assert.False(pending.Enabled);
-            Assert.Null(Field<Timer>(context, "temporaryDisableTimer"));
+            Assert.Null(Countdown);
             Assert.Equal(new[] { "Activo" }, CheckedStates());
             Assert.Equal("TeltaRen - Protección activa", Tray.Text);
         });
@@ -190,14 +194,14 @@ namespace TeltaRen.Tests
             Click("Abrir TeltaRen");
             Assert.Equal("Protección desactivada", Status.Text);
             Assert.Equal(Color.Red, Status.ForeColor);
-            Assert.Equal(0, Field<ProgressBar>(Window, "progressBar").Value);
+            Assert.Equal(0, Bar.Value);
         });
 
         [Fact]
         public void J8_MonitoringFlipsStatusAndLeavesScanResult() => Run(() =>
         {
             Start();
-            Field<Timer>(context, "monitoringTimer").Interval = 50;
+            Monitoring.Interval = 50;
             Click("Abrir TeltaRen");
             Assert.True(Pump(() => Status.Text == "Monitorizando actividad...", 2000));
             Assert.True(Pump(() => Status.Text == "Sistema protegido", 2000));
@@ -212,17 +216,16 @@ namespace TeltaRen.Tests
         {
             Start();
             Click("Abrir TeltaRen");
-            Timer monitoring = Field<Timer>(context, "monitoringTimer");
             Assert.Equal("Confirmar Salida|¿Está seguro que desea cerrar TeltaRen?\nSu sistema quedará desprotegido.",
                 Answer(DialogResult.No, () => Click("Salir")));
             Assert.True(Tray.Visible);
             Assert.True(Window.Visible);
-            Assert.True(monitoring.Enabled);
+            Assert.True(Monitoring.Enabled);
 
             Assert.NotNull(Answer(DialogResult.Yes, () => Click("Salir")));
             Assert.False(Tray.Visible);
             Assert.True(Window.IsDisposed);
-            Assert.False(monitoring.Enabled);
+            Assert.False(Monitoring.Enabled);
         });
     }
 }
