@@ -16,8 +16,8 @@ namespace TeltaRen
             
             // The Spanish culture is set before any form or message box exists, so every control
             // created later inherits Spanish formatting and resources.
-            System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("es-ES");
-            System.Threading.Thread.CurrentThread.CurrentUICulture = System.Globalization.CultureInfo.GetCultureInfo("es-ES");
+            Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo("es-ES");
+            Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo("es-ES");
             bool createdNew;
             // Owning a named mutex makes a second launch in the same session detect the first one;
             // the field keeps the mutex reachable for the whole run.
